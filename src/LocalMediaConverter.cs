@@ -34,7 +34,8 @@ internal sealed class LocalMediaConverter
         // cache name. Changing the leading tag invalidates every earlier cached output.
         string identity = $"windows-native-h264-aac-v2|{info.FullName}|{info.Length}|{info.LastWriteTimeUtc.Ticks}|{kind}";
         // The name is keyed with the HMAC, so it cannot be derived from the path without the key.
-        byte[] digest = HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(identity));
+        using var hmac = new HMACSHA256(key);
+        byte[] digest = hmac.ComputeHash(Encoding.UTF8.GetBytes(identity));
         string name = Convert.ToHexString(digest).ToLowerInvariant() + (kind == "video" ? ".mp4" : ".m4a");
         string target = Path.Combine(cache, name);
         // An empty file left at the target is not trusted as a cache hit and is converted again.
