@@ -263,7 +263,7 @@ internal sealed class MainForm : Form
         {
             message = e.TryGetWebMessageAsString();
         }
-        catch (InvalidOperationException)
+        catch (ArgumentException)
         {
             HostLog.Write("ignored non-string WebView2 message");
             return;
@@ -320,7 +320,7 @@ internal sealed class MainForm : Form
     {
         if (!AppPolicy.TryParseConvertRequest(json, out string? id, out string mode))
         {
-            PostMediaResult(null, "Invalid local media conversion request.");
+            PostMediaResult(id, "Invalid local media conversion request.");
             return;
         }
         // The file must arrive as exactly one WebView2 file object attached to the message. A path

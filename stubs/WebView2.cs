@@ -169,6 +169,8 @@ namespace Microsoft.Web.WebView2.Core
             bool loaded = MapToFile(uri) is string file && File.Exists(file);
             if (loaded)
             {
+                // The page speaks once it has loaded: standard input is read from then on.
+                if (document == "about:blank") StartReadingInput();
                 document = uri;
                 ContainsFullScreenElement = false;
             }
@@ -192,7 +194,10 @@ namespace Microsoft.Web.WebView2.Core
                 for (string? line; (line = Console.In.ReadLine()) is not null;)
                 {
                     string command = line;
-                    owner.BeginInvoke(() => Drive(command));
+                    // Without the flow, the line runs in the UI thread's own context, as the browser's
+                    // events do; Mono would otherwise run it in this thread's, and the host's awaits
+                    // would resume off the UI thread.
+                    using (ExecutionContext.SuppressFlow()) owner.BeginInvoke(() => Drive(command));
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException) { }
@@ -262,11 +267,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
-            if (CoreWebView2 is null)
-            {
-                CoreWebView2 = new CoreWebView2(this);
-                CoreWebView2.StartReadingInput();
-            }
+            CoreWebView2 ??= new CoreWebView2(this);
             return Task.CompletedTask;
         }
 
