@@ -616,9 +616,10 @@ internal sealed class MainForm : Form
         }
 
         // Renderer reloads are limited to one per 10 seconds, so a page that crashes on load
-        // cannot loop reloads. The int subtraction stays correct when TickCount wraps around.
+        // cannot loop reloads. Read unsigned, the elapsed time stays correct when TickCount is
+        // negative or wraps around.
         int now = Environment.TickCount;
-        if (now - lastRendererRecoveryTick < 10_000) return;
+        if ((uint)(now - lastRendererRecoveryTick) < 10_000) return;
         lastRendererRecoveryTick = now;
         try
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -128,5 +129,39 @@ public class WindowTests
         await told;
         WaitFor(() => Ui(() => form.IsDisposed), "the window to close");
         Assert.Single(Regex.Matches(Out(mark), "loaded "));
+    }
+
+    [Fact]
+    public void RendererFailureReloadsWhileTheTickCountIsNegative()
+    {
+        // libfaketime moves the monotonic clock with the wall clock: at this date Mono's tick count is
+        // negative, as it is after 25 to 50 days of uptime.
+        var start = new ProcessStartInfo("faketime", $"-f \"@2026-12-29 12:00:00\" mono \"{typeof(MainForm).Assembly.Location}\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Root, "uptime");
+        using Process app = Process.Start(start)!;
+        bool Loaded()
+        {
+            for (Task<string> line; (line = app.StandardOutput.ReadLineAsync()).Wait(20_000) && line.Result is not null;)
+            {
+                if (line.Result.StartsWith("loaded ")) return true;
+            }
+            return false;
+        }
+        try
+        {
+            Assert.True(Loaded());
+            app.StandardInput.WriteLine("fail RenderProcessExited");
+            Assert.True(Loaded());
+        }
+        finally
+        {
+            app.StandardInput.WriteLine("message window:command|close");
+            if (!app.WaitForExit(20_000)) app.Kill();
+        }
     }
 }
