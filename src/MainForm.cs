@@ -340,14 +340,14 @@ internal sealed class MainForm : Form
         mediaRequestId = id;
         try
         {
-            string resultUrl = await mediaConverter!.ConvertAsync(file.Path, mode, conversion.Token);
+            string cacheName = await mediaConverter!.ConvertAsync(file.Path, mode, conversion.Token);
             // A conversion cancelled after its work finished still posts no result, and nothing is
             // posted once the form is gone.
             if (!conversion.IsCancellationRequested && !IsDisposed)
             {
                 CleanupMediaCache();
                 view.CoreWebView2.PostWebMessageAsString("media:result|" +
-                    JsonSerializer.Serialize(new { id, url = "https://media-r4.local/" + resultUrl }));
+                    JsonSerializer.Serialize(new { id, url = "https://media-r4.local/" + cacheName }));
             }
         }
         catch (OperationCanceledException) when (conversion.IsCancellationRequested)
