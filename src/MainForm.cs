@@ -51,9 +51,9 @@ internal sealed class MainForm : Form
         FormClosing += OnFormClosing;
         Resize += (_, _) => ApplyCaptureShield();
         LocationChanged += (_, _) => PostDisplayRefresh(false);
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
+        SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         FormClosed += (_, _) =>
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
+            SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
     }
 
     private async void OnShown(object? sender, EventArgs e)
@@ -437,7 +437,7 @@ internal sealed class MainForm : Form
         {
             if (dialog.ShowDialog(this) != DialogResult.OK) return false;
             string selected = dialog.FileName;
-            string installDir = System.IO.Path.GetDirectoryName(AppPaths.LauncherPath)!;
+            string installDir = Path.GetDirectoryName(AppPaths.LauncherPath)!;
             if (!AppPolicy.IsInsideFolder(selected, AppContext.BaseDirectory) &&
                 !AppPolicy.IsInsideFolder(selected, installDir) &&
                 !AppPolicy.IsInsideFolder(selected, AppPaths.DataDir))
@@ -766,13 +766,12 @@ internal sealed class MainForm : Form
             var info = new NativeMethods.MonitorInfo { Size = Marshal.SizeOf<NativeMethods.MonitorInfo>() };
             if (monitor != IntPtr.Zero && NativeMethods.GetMonitorInfo(monitor, ref info))
             {
-                IntPtr data = m.LParam;
-                var limits = Marshal.PtrToStructure<NativeMethods.MinMaxInfo>(data);
+                var limits = Marshal.PtrToStructure<NativeMethods.MinMaxInfo>(m.LParam);
                 // MaxPosition is relative to the monitor's origin, not the virtual screen. A work
                 // area starting at 40 on a monitor whose top is 0 gives Y = 40.
                 limits.MaxPosition = new NativeMethods.Point { X = info.Work.Left - info.Monitor.Left, Y = info.Work.Top - info.Monitor.Top };
                 limits.MaxSize = new NativeMethods.Point { X = info.Work.Right - info.Work.Left, Y = info.Work.Bottom - info.Work.Top };
-                Marshal.StructureToPtr(limits, data, fDeleteOld: false);
+                Marshal.StructureToPtr(limits, m.LParam, fDeleteOld: false);
             }
         }
         base.WndProc(ref m);
@@ -869,7 +868,7 @@ internal sealed class MainForm : Form
         {
             // Clearing the remembered device makes the next call measure again even if the window
             // stays on the same screen.
-            refreshDevice = null;  // force a fresh measurement for the new display setup
+            refreshDevice = null;
             PostDisplayRefresh(false);
         });
     }
